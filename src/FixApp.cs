@@ -1,0 +1,572 @@
+using QuickFix.Fields;
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Windows;
+using QuickFix;
+using System.IO;
+
+namespace FixLatencyTest
+{
+   
+    public class FixApp : MessageCracker, IApplication
+    {
+        public int userLogin = 0;
+        public long requestID = 0;
+        public string tradeSession = "";
+        public string mdSession = "MD_";
+        public List<string> logoutMsg = new List<string>();
+        private int tradingStatusCount = 0;
+        public int sessionStatus1 = 0;
+        public int sessionStatus2 = 0;
+
+        private SessionID sessionID_ord;
+        private SessionID sessionID_md;
+
+        private SessionSettings settings;
+        private IMessageStoreFactory storeFactory;
+        private IMessageFactory messageFactory;
+        private FileLogFactory logFactory;
+        
+        private QuickFix.Transport.SocketInitiator initiator;
+        private QuickFix.FIX44.SecurityList.NoRelatedSymGroup symbolsGroup = new QuickFix.FIX44.SecurityList.NoRelatedSymGroup();
+
+        public static FixApp qfApp;
+        public bool displayLog = false;
+
+        private string username = "";
+        private string password = "";
+
+        public int loginStart = 0;
+        
+        public DateTime last_price_time = DateTime.UtcNow.AddSeconds(-100);
+        private TimeSpan time12;
+        private long ms; //Milliseconds offset time for Broker
+        private long ms2; //Milliseconds single tick Broker
+
+        public delegate void MessageRecieved(QuickFix.Message message);
+
+        public FixApp()
+        {
+        }
+
+        public void OnCreate(SessionID sessionID)
+        {
+            // The session whose ID contains mdSession is used for market data and trading status
+            // requests; any other becomes the order session.
+            if (sessionID.ToString().Contains(mdSession))
+            {
+                sessionID_md = sessionID;
+            }
+            else
+            {
+                sessionID_ord = sessionID;
+            }
+            userLogin = 0;
+        }
+
+        public void FromAdmin(Message message, SessionID sessionID)
+        {
+            string sender = "";
+            string msgType = message.Header.GetString(Tags.MsgType);
+
+            try
+            {
+                sender = sessionID.SenderCompID.ToString();
+                Crack(message, sessionID);
+            }
+            catch (Exception ex)
+            {
+                MainWindow.AppWindow.addMsgToLog("FromAdmin: " + ex.ToString() + ", \n" + message, true);
+            }
+
+            // Sessions whose ID contains the MD_ prefix are reported as status line 2, all others
+            // as line 1.
+            int session=sessionID.ToString().Contains(mdSession) ? 2 : 1;
+
+            //logout message
+            if (msgType == "5")
+            {
+                // A logout that arrives while logging on is shown to the user and marks both
+                // sessions failed; one arriving later is only queued in logoutMsg.
+                if (this.loginStart == 1)
+                {
+                    string l = message.GetString(Tags.Text);
+                    // This dialog shows the configured password in clear text.
+                    System.Windows.MessageBox.Show(l+", username=" + username + ", password=" + password, "Logon");
+                    sessionStatus1 = -1;
+                    sessionStatus2 = -1;
+                    return;
+                }
+                else
+                    logoutMsg.Add(message.ToString());
+                return;
+            }
+
+            // skip when HeartBeat
+            if (msgType == "0" || msgType == "h")
+                return;
+
+            MainWindow.AppWindow.addMsgToLog(message.ToString());
+
+            MainWindow.AppWindow.setStatusLine(sender, session);
+
+            if (msgType == "A")
+                this.loginStart = 1;
+
+        }
+
+        public void FromApp(Message message, SessionID sessionID)
+        {
+            string msgType = message.Header.GetString(Tags.MsgType);
+
+            try
+            {
+                Crack(message, sessionID);
+            }
+            catch (Exception ex)
+            {
+                MainWindow.AppWindow.addMsgToLog("FromApp: " + ex.ToString() + ", \n" + message, true);
+            }
+
+            //skip when HeartBeat
+            if (msgType == "0" || msgType == "h" || msgType == "W")
+                return;
+
+            MainWindow.AppWindow.addMsgToLog(message.ToString());
+
+        }
+
+        public void ToApp(Message message, SessionID sessionID)
+        {
+            if (message.Header.GetString(Tags.MsgType) != "V")
+            {
+                MainWindow.AppWindow.addMsgToLog(message.ToString());
+            }
+        }
+
+        public void ToAdmin(Message message, SessionID sessionID)
+        {
+            string msgType = message.Header.GetString(Tags.MsgType);
+
+            //// add username and password to Logon message
+            if (msgType == "A")
+            {
+                // Credentials come from the session settings on every Logon, so the settings must
+                // hold username and password for each session.
+                username = settings.Get(sessionID).GetString("username");
+                password = settings.Get(sessionID).GetString("password");
+                message.SetField(new Username(username));
+                message.SetField(new Password(password));
+            }
+
+            ////only logout request, put to fixmsgs
+            if (msgType == "5")
+            {
+                logoutMsg.Add(message.ToString());
+                return;
+            }
+
+            // skip when HeartBeat
+            if (msgType == "0")
+                return;
+
+            // Masks tag 554, the password, before the Logon message is logged.
+            if (msgType == "A")
+                MainWindow.AppWindow.addMsgToLog(message.ToString().Replace("\u0001554=" + password + "\u0001", "\u0001554=****\u0001"));
+            else
+                MainWindow.AppWindow.addMsgToLog(message.ToString());
+
+        }
+
+        public void OnLogon(SessionID sessionID)
+        {
+            try
+            {
+                // tradingStatusCount keeps the trading status request to one per logon, because
+                // OnLogon fires for each session; a Logout resets it to zero.
+                if (this.tradingStatusCount == 0)
+                {
+                    this.loginStart = 1;
+                    this.tradingStatusCount++;
+                    // after logged on when the queue has data, clear it.
+                    this.logoutMsg.Clear();
+                    this.GetTradingStatus();
+                }
+
+            }
+            catch (Exception ex)
+            {
+                MainWindow.AppWindow.addMsgToLog(DateTime.Now.ToString() + ", OnLogon: " + ex.ToString());
+            }
+        }
+
+        public void OnLogout(SessionID sessionID)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.BusinessMessageReject msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.OrderCancelReject msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.Heartbeat msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.ExecutionReport msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.News msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.MarketDataRequest msg, SessionID s)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.Logon msg, SessionID s)
+        {
+            int session=s.ToString().Contains(mdSession) ? 2 : 1;
+            MainWindow.AppWindow.setStatusLine(s.ToString(),session);
+        }
+
+        public void OnMessage(QuickFix.FIX44.Logout msg, SessionID s)
+        {
+            tradingStatusCount = 0;
+        }
+
+        public string nextID()
+        {
+            this.requestID++;
+            // Wraps before long.MaxValue so the increment cannot overflow; the returned ID adds
+            // the current tick count, so it differs per call even after a wrap.
+            if (this.requestID > 9223372036854775805)
+            {
+                this.requestID = 1;
+            }
+
+            return Convert.ToString(DateTime.Now.Ticks + this.requestID);
+        }
+
+        public void logon1(string cfgFile)
+        {
+            if (cfgFile.Length == 0)
+                return;
+
+            if (!File.Exists(cfgFile))
+            {
+                MainWindow.AppWindow.setStatusLine("file not found " + cfgFile,3);
+                return;
+            }
+
+            this.loginStart = 1;
+            this.settings = new SessionSettings(cfgFile);
+            FixApp.qfApp = this;
+            this.storeFactory = new FileStoreFactory(this.settings);
+            // Messages are built with the FIX 4.4 factory.
+            this.messageFactory = new DefaultMessageFactory("9");
+
+            // With FIX logs off, a null log factory is passed to the initiator.
+            if (MainWindow.AppWindow.saveFixLogs)
+                this.logFactory = new FileLogFactory(this.settings);
+            else
+                this.logFactory = null;
+
+            this.initiator = new QuickFix.Transport.SocketInitiator(
+            FixApp.qfApp,
+            this.storeFactory,
+            this.settings,
+            this.logFactory,
+            messageFactory);
+
+            this.initiator.Start();
+
+            this.sessionStatus1 = 1;
+            this.sessionStatus2 = 1;
+        }
+
+        public void logon2(string username,string pw,string socket, string port,string compid, string subid)
+        {
+            string cfgFile = "fix44.cfg";
+
+            if (!File.Exists(cfgFile))
+            {
+                MainWindow.AppWindow.setStatusLine("file not found "+ cfgFile,3);
+                return;
+            }
+
+            this.settings = new SessionSettings(cfgFile);
+            FixApp.qfApp = this;
+            this.storeFactory = new FileStoreFactory(this.settings);
+            this.messageFactory = new DefaultMessageFactory("9");
+            this.logFactory = new FileLogFactory(this.settings);
+
+            this.initiator = new QuickFix.Transport.SocketInitiator(
+            FixApp.qfApp,
+            this.storeFactory,
+            this.settings,
+            this.logFactory,
+            messageFactory);
+            this.initiator.Start();
+       }
+
+        public void logout1()
+        {
+            if (loginStart == 1)
+            {
+                this.loginStart = 0;
+                // Stop is only called when loginStart is 1, so calling logout twice is harmless.
+                this.initiator.Stop();
+                this.sessionStatus1 = 0;
+                this.sessionStatus2 = 0;
+            }
+        }
+
+
+        //=================================================================================
+        // Trading Status
+        // Call this function in OnLogon
+        //=================================================================================
+        private void GetTradingStatus()
+        {
+            var request = new QuickFix.FIX44.TradingSessionStatusRequest();
+            request.Set(new TradSesReqID(this.nextID()));
+            // FXCM only supports TradingSessionID=FXCM
+            request.Set(new TradingSessionID("FXCM"));
+            // Type '0' asks for a one-time snapshot of the trading session status.
+            request.Set(new SubscriptionRequestType('0'));
+            // Sent on the market data session, so that session must exist when OnLogon runs.
+            Session.SendToTarget(request, this.sessionID_md);
+        }
+
+        public void OnMessage(QuickFix.FIX44.TradingSessionStatusRequest report, SessionID sessionID)
+        {
+        }
+
+        public void OnMessage(QuickFix.FIX44.TradingSessionStatus status, SessionID sessionID)
+        {
+            // One scratch record is refilled for each instrument and a new MdRec is built from it,
+            // so no two list entries share an object.
+            MdRec symbolsData = new MdRec("", "", "", "", "", "", "","","","","","");
+
+            if (MainWindow.AppWindow.mdList != null)
+                MainWindow.AppWindow.mdList.Clear();
+
+            tradingStatusCount++;
+
+            System.Console.WriteLine("TradingSessionStatus" );
+            // Instruments are read as groups numbered from 1 up to the NoRelatedSym count.
+            int noRelatedSym = Convert.ToInt32(status.GetString(Tags.NoRelatedSym));
+            for (int i = 1; i <= noRelatedSym; i++)
+            {
+             
+                status.GetGroup(i, symbolsGroup);
+                symbolsData.Symbol = symbolsGroup.GetString(55);
+                symbolsData.RollB = symbolsGroup.GetString(9003);
+                symbolsData.RollS = symbolsGroup.GetString(9004);
+                symbolsData.MaxQty = symbolsGroup.GetString(9094);
+
+                symbolsData.Ask = "";
+                symbolsData.Bid = "";
+                symbolsData.High = "";
+                symbolsData.Low = "";
+                symbolsData.MMR = "";
+                symbolsData.PipCost = "";
+                symbolsData.Spread = "";
+                symbolsData.Time = "";
+
+                // Dictionary.Add throws on a duplicate symbol, which ends the loop and skips
+                // setSymbolsOrder.
+                MainWindow.AppWindow.mdList.Add(symbolsData.Symbol,
+                    new MdRec(
+                        symbolsData.Symbol,
+                        symbolsData.Bid,
+                        symbolsData.Ask,
+                        symbolsData.Spread,
+                        symbolsData.Time,
+                        symbolsData.High,
+                        symbolsData.Low,
+                        symbolsData.RollS,
+                        symbolsData.RollB,
+                        symbolsData.PipCost,
+                        symbolsData.MMR,
+                        symbolsData.MaxQty
+                        )
+                    );
+            }
+            MainWindow.AppWindow.setSymbolsOrder();
+        }
+
+        public void OnMessage(QuickFix.FIX44.MarketDataSnapshotFullRefresh msg, SessionID s)
+        {
+            string symbol = msg.GetString(Tags.Symbol);
+            string d1 = ""; //bid;
+            string d2 = ""; //ask;
+            string d3 = ""; //high;
+            string d4 = ""; //low;
+            string d6 = ""; //time my computer n milliseconds
+            int i;
+            long msTime;
+
+            decimal dspread;
+            dspread = 0;
+           
+            // Tag 9080 decides whether the spread is shown in pips; it must be present or
+            // GetString throws.
+            string pipLocation = msg.GetString(9080);
+            DateTime timeMC = DateTime.UtcNow;//Since Ctrader uses UTC time, must convert before operation.
+            
+            int noMDEntries = Convert.ToInt32(msg.GetString(Tags.NoMDEntries));
+            QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup messageGroup = new QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup();
+
+            time12 = DateTime.UtcNow - last_price_time;
+            // TimeSpan.Seconds is only the seconds component from 0 to 59, not the total, so a gap
+            // of 61 seconds reads as 1 and the lag is logged less often than intended.
+            if (time12.Seconds >= MainWindow.AppWindow.update_price_sec)
+            {
+                d6 = msg.Header.GetString(Tags.SendingTime);
+                // SendingTime is read by fixed offsets as hours, minutes, seconds and the last
+                // three characters as milliseconds, so it must be in the form
+                // yyyyMMdd-HH:mm:ss.fff. For "20240101-12:30:15.250" this gives 12*3600000 +
+                // 30*60000 + 15*1000 + 250 = 45015250.
+                ms2 = Convert.ToInt16(d6.Substring(9, 2)) * 3600000 + Convert.ToInt16(d6.Substring(12, 2)) * 60000 + Convert.ToInt16(d6.Substring(15, 2)) * 1000 + Convert.ToInt16(d6.Substring(d6.Length - 3, 3));
+                ms = (timeMC.Hour) * 3600000 + timeMC.Minute * 60000 + ((timeMC.Second) * 1000) + (timeMC.Millisecond);
+                // Both values count milliseconds since midnight UTC without the date, so a tick
+                // sent just before midnight and received just after yields a large negative lag.
+                msTime = (ms - ms2);
+                MainWindow.AppWindow.addMsgToLog(msTime.ToString());
+                last_price_time = DateTime.UtcNow;
+            }
+            else if (time12.Seconds >= 1)
+            {
+                return;
+            }
+
+            for (i = 1; i <= noMDEntries; i++)
+            {
+                msg.GetGroup(i, messageGroup);
+                string messageType = messageGroup.GetString(269);
+
+                if (messageType == "0")
+                {
+                    d1 = messageGroup.GetString(270);
+                    // The indexer throws if the symbol was not in the instrument list received
+                    // earlier.
+                    MainWindow.AppWindow.mdList[symbol].Bid = d1;
+                }
+                else if (messageType == "1")
+                {
+                    d2 = messageGroup.GetString(270);
+                    MainWindow.AppWindow.mdList[symbol].Ask = d2;
+                }
+                else if (messageType == "7")
+                {
+                    d3 = messageGroup.GetString(270);
+                    MainWindow.AppWindow.mdList[symbol].High = d3;
+                }
+                else if (messageType == "8")
+                {
+                    d4 = messageGroup.GetString(270);
+                    MainWindow.AppWindow.mdList[symbol].Low = d4;
+                }
+
+                d6 = msg.Header.GetString(Tags.SendingTime);
+                MainWindow.AppWindow.mdList[symbol].Time = d6;
+
+                // The spread is only computed once both bid and ask have been seen in this
+                // message, since d1 and d2 start empty for every snapshot.
+                if ((d1 != "") && (d2 != ""))
+                {
+                    dspread = Convert.ToDecimal(d2) - Convert.ToDecimal(d1);
+                    string dsp = Convert.ToString(dspread);
+                    
+                    if (pipLocation == "1")
+                    {
+                        int lenDecimal;
+                        // Counts the characters from the decimal point to the end, the point
+                        // included, so "1.23456" gives 6 and the spread is scaled by 10000;
+                        // "123.45" gives 3 and it is scaled by 100.
+                        lenDecimal = d1.Length - d1.IndexOf('.');
+                        if (lenDecimal > 4)
+                            dspread = dspread * 10000;
+                        else
+                            dspread = dspread * 100;
+
+                        dsp = Convert.ToString(dspread);
+                        lenDecimal = dsp.IndexOf('.');
+                        // Keeps one digit after the point, e.g. 1.8000 becomes "1.8". The spread
+                        // must contain a point after scaling or IndexOf returns -1 and Substring
+                        // keeps only the first character.
+                        dsp = dsp.Substring(0, lenDecimal + 2);
+                    }
+
+                    MainWindow.AppWindow.mdList[symbol].Spread = dsp;
+                }
+
+            }
+        }
+
+        public void subscribeSymbol(string symbol, char subscribe) //e.g. subscribe ='1' etc.
+        {
+            string c1 = "Request_" + symbol;
+
+            QuickFix.FIX44.MarketDataRequest request = new QuickFix.FIX44.MarketDataRequest();
+            // Asks for full snapshots and top of book only, with bid and offer entries.
+            request.SetField(new MDUpdateType(0));
+            request.SetField(new MDReqID(c1));
+            request.SetField(new SubscriptionRequestType(subscribe));
+            request.SetField(new MarketDepth(0));
+            request.SetField(new NoRelatedSym(1));
+            QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup group = new QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup();
+            group.SetField(new Symbol(symbol));
+            request.AddGroup(group);
+            QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup group2 = new QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup();
+            group2.SetField(new MDEntryType('0')); //Bid = 0, offer = 1
+            request.AddGroup(group2);
+            // The same group object is reused after being added, relying on AddGroup storing its
+            // own copy.
+            group2.SetField(new MDEntryType('1')); //Bid = 0, offer = 1
+            request.AddGroup(group2);
+
+            Session.SendToTarget(request, sessionID_md);
+
+        }
+
+
+        public void subscribeAllSymbols(char subscribe) //e.g. subscribe ='1' etc.
+        {
+            string c1 = "Request_all";
+            int size1 = MainWindow.AppWindow.mdList.Count;
+
+            QuickFix.FIX44.MarketDataRequest request = new QuickFix.FIX44.MarketDataRequest();
+            // The count is later overwritten with the real number of symbols.
+            request.SetField(new NoRelatedSym(0));
+            request.SetField(new MDReqID(c1));
+            request.SetField(new SubscriptionRequestType(subscribe));
+            request.SetField(new MarketDepth(0));
+
+            request.SetField(new NoRelatedSym(size1));
+            QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup group = new QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup();
+            foreach (string k in MainWindow.AppWindow.mdList.Keys)
+            {
+                group.SetField(new Symbol(k.ToString()));
+                request.AddGroup(group);
+            }
+       
+            QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup group2 = new QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup();
+            group2.SetField(new MDEntryType('0')); //Bid = 0, offer = 1
+            request.AddGroup(group2);
+            group2.SetField(new MDEntryType('1')); //Bid = 0, offer = 1
+            request.AddGroup(group2);
+
+            Session.SendToTarget(request, sessionID_md);
+
+        }
+
+    }
+}
