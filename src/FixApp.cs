@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Windows;
 using QuickFix;
+using QuickFix.Store;
+using QuickFix.Logger;
 using System.IO;
 
 namespace FixLatencyTest
