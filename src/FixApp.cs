@@ -427,9 +427,8 @@ namespace FixLatencyTest
             QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup messageGroup = new QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup();
 
             time12 = DateTime.UtcNow - last_price_time;
-            // TimeSpan.Seconds is only the seconds component from 0 to 59, not the total, so a gap
-            // of 61 seconds reads as 1 and the lag is logged less often than intended.
-            if (time12.Seconds >= MainWindow.AppWindow.update_price_sec)
+            // The whole span since the last latency entry, in seconds, is compared with the interval.
+            if (time12.TotalSeconds >= MainWindow.AppWindow.update_price_sec)
             {
                 d6 = msg.Header.GetString(Tags.SendingTime);
                 // SendingTime is read by fixed offsets as hours, minutes, seconds and the last
@@ -444,7 +443,7 @@ namespace FixLatencyTest
                 MainWindow.AppWindow.addMsgToLog(msTime.ToString());
                 last_price_time = DateTime.UtcNow;
             }
-            else if (time12.Seconds >= 1)
+            else if (time12.TotalSeconds >= 1)
             {
                 return;
             }
