@@ -17,7 +17,7 @@ namespace FixLatencyTest
         public long requestID = 0;
         public string tradeSession = "";
         public string mdSession = "MD_";
-        public List<string> logoutMsg = new List<string>();
+        public ConcurrentQueue<string> logoutMsg = new ConcurrentQueue<string>();
         private int tradingStatusCount = 0;
         public int sessionStatus1 = 0;
         public int sessionStatus2 = 0;
@@ -93,15 +93,15 @@ namespace FixLatencyTest
                 // sessions failed; one arriving later is only queued in logoutMsg.
                 if (this.loginStart == 1)
                 {
-                    string l = message.GetString(Tags.Text);
-                    // This dialog shows the configured password in clear text.
-                    System.Windows.MessageBox.Show(l+", username=" + username + ", password=" + password, "Logon");
+                    // Text (58) is optional in a Logout, so a missing one shows as empty.
+                    string l = message.IsSetField(Tags.Text) ? message.GetString(Tags.Text) : "";
+                    System.Windows.MessageBox.Show(l+", username=" + username, "Logon");
                     sessionStatus1 = -1;
                     sessionStatus2 = -1;
                     return;
                 }
                 else
-                    logoutMsg.Add(message.ToString());
+                    logoutMsg.Enqueue(message.ToString());
                 return;
             }
 
@@ -165,7 +165,7 @@ namespace FixLatencyTest
             ////only logout request, put to fixmsgs
             if (msgType == "5")
             {
-                logoutMsg.Add(message.ToString());
+                logoutMsg.Enqueue(message.ToString());
                 return;
             }
 
