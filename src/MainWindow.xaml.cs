@@ -362,20 +362,19 @@ namespace FixLatencyTest
             return ret;
         }
 
-        private string getSymbolFromGD()
+        private string getSymbolFromGD(object sender)
         {
             string symbol = "";
-            // The row of the clicked checkbox is found through the grid's selection, not through
-            // the sender. If the click does not also select the row, the previously selected row's
-            // symbol is used.
+            // The row of the clicked checkbox is found through the sender's data, so the clicked
+            // row's symbol is used whether or not that row is selected.
             if (dgMD.CurrentColumn == null)
             {
                 return "";
             }
-            int index = dgMD.SelectedIndex;
-            if (index >= 0)
+            MdRec rec = (sender as FrameworkElement)?.DataContext as MdRec;
+            if (rec != null)
             {
-                symbol = ((MdRec)dgMD.Items[index]).Symbol;
+                symbol = rec.Symbol;
             }
             if (symbol == null)
             {
@@ -386,7 +385,7 @@ namespace FixLatencyTest
 
         private void tr_activeSymColumn_Checked(object sender, RoutedEventArgs e)
         {
-            string symbol = getSymbolFromGD();
+            string symbol = getSymbolFromGD(sender);
             // '1' requests a subscription and '2' an unsubscription. The same pair of values is
             // used by subscribeAllSymbols below.
             app.subscribeSymbol(symbol, '1');
@@ -394,7 +393,7 @@ namespace FixLatencyTest
 
         private void tr_activeSymColumn_UnChecked(object sender, RoutedEventArgs e)
         {
-            string symbol = getSymbolFromGD();
+            string symbol = getSymbolFromGD(sender);
             app.subscribeSymbol(symbol, '2');
         }
 
