@@ -42,9 +42,9 @@ namespace FixLatencyTest
         public int loginStart = 0;
         
         public DateTime last_price_time = DateTime.UtcNow.AddSeconds(-100);
-        private TimeSpan time12;
-        private long ms; //Milliseconds offset time for Broker
-        private long ms2; //Milliseconds single tick Broker
+        private TimeSpan timeSinceLastPrice;
+        private long receivedMs;
+        private long sentMs;
 
         public delegate void MessageRecieved(QuickFix.Message message);
 
@@ -368,7 +368,7 @@ namespace FixLatencyTest
             {
              
                 status.GetGroup(i, symbolsGroup);
-                symbolsData.Symbol = symbolsGroup.GetString(55);
+                symbolsData.Symbol = symbolsGroup.GetString(Tags.Symbol);
                 symbolsData.RollB = symbolsGroup.GetString(9003);
                 symbolsData.RollS = symbolsGroup.GetString(9004);
                 symbolsData.MaxQty = symbolsGroup.GetString(9094);
@@ -407,11 +407,11 @@ namespace FixLatencyTest
         public void OnMessage(QuickFix.FIX44.MarketDataSnapshotFullRefresh msg, SessionID s)
         {
             string symbol = msg.GetString(Tags.Symbol);
-            string d1 = ""; //bid;
-            string d2 = ""; //ask;
-            string d3 = ""; //high;
-            string d4 = ""; //low;
-            string d6 = ""; //time my computer n milliseconds
+            string bid = "";
+            string ask = "";
+            string high = "";
+            string low = "";
+            string sendingTime = "";
             int i;
             long msTime;
 
@@ -426,24 +426,24 @@ namespace FixLatencyTest
             int noMDEntries = Convert.ToInt32(msg.GetString(Tags.NoMDEntries));
             QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup messageGroup = new QuickFix.FIX44.MarketDataSnapshotFullRefresh.NoMDEntriesGroup();
 
-            time12 = DateTime.UtcNow - last_price_time;
+            timeSinceLastPrice = DateTime.UtcNow - last_price_time;
             // The whole span since the last latency entry, in seconds, is compared with the interval.
-            if (time12.TotalSeconds >= MainWindow.AppWindow.update_price_sec)
+            if (timeSinceLastPrice.TotalSeconds >= MainWindow.AppWindow.update_price_sec)
             {
-                d6 = msg.Header.GetString(Tags.SendingTime);
+                sendingTime = msg.Header.GetString(Tags.SendingTime);
                 // SendingTime is read by fixed offsets as hours, minutes, seconds and the last
                 // three characters as milliseconds, so it must be in the form
                 // yyyyMMdd-HH:mm:ss.fff. For "20240101-12:30:15.250" this gives 12*3600000 +
                 // 30*60000 + 15*1000 + 250 = 45015250.
-                ms2 = Convert.ToInt16(d6.Substring(9, 2)) * 3600000 + Convert.ToInt16(d6.Substring(12, 2)) * 60000 + Convert.ToInt16(d6.Substring(15, 2)) * 1000 + Convert.ToInt16(d6.Substring(d6.Length - 3, 3));
-                ms = (timeMC.Hour) * 3600000 + timeMC.Minute * 60000 + ((timeMC.Second) * 1000) + (timeMC.Millisecond);
+                sentMs = Convert.ToInt16(sendingTime.Substring(9, 2)) * 3600000 + Convert.ToInt16(sendingTime.Substring(12, 2)) * 60000 + Convert.ToInt16(sendingTime.Substring(15, 2)) * 1000 + Convert.ToInt16(sendingTime.Substring(sendingTime.Length - 3, 3));
+                receivedMs = (timeMC.Hour) * 3600000 + timeMC.Minute * 60000 + ((timeMC.Second) * 1000) + (timeMC.Millisecond);
                 // Both values count milliseconds since midnight UTC without the date, so a tick
                 // sent just before midnight and received just after yields a large negative lag.
-                msTime = (ms - ms2);
+                msTime = (receivedMs - sentMs);
                 MainWindow.AppWindow.addMsgToLog(msTime.ToString());
                 last_price_time = DateTime.UtcNow;
             }
-            else if (time12.TotalSeconds >= 1)
+            else if (timeSinceLastPrice.TotalSeconds >= 1)
             {
                 return;
             }
@@ -451,39 +451,39 @@ namespace FixLatencyTest
             for (i = 1; i <= noMDEntries; i++)
             {
                 msg.GetGroup(i, messageGroup);
-                string messageType = messageGroup.GetString(269);
+                string entryType = messageGroup.GetString(Tags.MDEntryType);
 
-                if (messageType == "0")
+                if (entryType == "0")
                 {
-                    d1 = messageGroup.GetString(270);
+                    bid = messageGroup.GetString(Tags.MDEntryPx);
                     // The indexer throws if the symbol was not in the instrument list received
                     // earlier.
-                    MainWindow.AppWindow.mdList[symbol].Bid = d1;
+                    MainWindow.AppWindow.mdList[symbol].Bid = bid;
                 }
-                else if (messageType == "1")
+                else if (entryType == "1")
                 {
-                    d2 = messageGroup.GetString(270);
-                    MainWindow.AppWindow.mdList[symbol].Ask = d2;
+                    ask = messageGroup.GetString(Tags.MDEntryPx);
+                    MainWindow.AppWindow.mdList[symbol].Ask = ask;
                 }
-                else if (messageType == "7")
+                else if (entryType == "7")
                 {
-                    d3 = messageGroup.GetString(270);
-                    MainWindow.AppWindow.mdList[symbol].High = d3;
+                    high = messageGroup.GetString(Tags.MDEntryPx);
+                    MainWindow.AppWindow.mdList[symbol].High = high;
                 }
-                else if (messageType == "8")
+                else if (entryType == "8")
                 {
-                    d4 = messageGroup.GetString(270);
-                    MainWindow.AppWindow.mdList[symbol].Low = d4;
+                    low = messageGroup.GetString(Tags.MDEntryPx);
+                    MainWindow.AppWindow.mdList[symbol].Low = low;
                 }
 
-                d6 = msg.Header.GetString(Tags.SendingTime);
-                MainWindow.AppWindow.mdList[symbol].Time = d6;
+                sendingTime = msg.Header.GetString(Tags.SendingTime);
+                MainWindow.AppWindow.mdList[symbol].Time = sendingTime;
 
                 // The spread is only computed once both bid and ask have been seen in this
-                // message, since d1 and d2 start empty for every snapshot.
-                if ((d1 != "") && (d2 != ""))
+                // message, since bid and ask start empty for every snapshot.
+                if ((bid != "") && (ask != ""))
                 {
-                    dspread = Convert.ToDecimal(d2) - Convert.ToDecimal(d1);
+                    dspread = Convert.ToDecimal(ask) - Convert.ToDecimal(bid);
                     string dsp = Convert.ToString(dspread);
                     
                     if (pipLocation == "1")
@@ -492,7 +492,7 @@ namespace FixLatencyTest
                         // Counts the characters from the decimal point to the end, the point
                         // included, so "1.23456" gives 6 and the spread is scaled by 10000;
                         // "123.45" gives 3 and it is scaled by 100.
-                        lenDecimal = d1.Length - d1.IndexOf('.');
+                        lenDecimal = bid.Length - bid.IndexOf('.');
                         if (lenDecimal > 4)
                             dspread = dspread * 10000;
                         else
