@@ -8,7 +8,7 @@ namespace FixLatencyTest
     /// </summary>
     class ActiveSymbolSelector : DataTemplateSelector
     {
-        public DataTemplate AcviteSymbol { get; set; }
+        public DataTemplate ActiveSymbol { get; set; }
         public DataTemplate NonActiveSymbol { get; set; }
 
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
@@ -19,7 +19,7 @@ namespace FixLatencyTest
                 return base.SelectTemplate(item, container);
 
             else if (symbol.Active)
-                return this.AcviteSymbol;
+                return this.ActiveSymbol;
             else
                 return this.NonActiveSymbol;
         }

@@ -94,8 +94,8 @@ namespace FixLatencyTest
                 if (this.loginStart == 1)
                 {
                     // Text (58) is optional in a Logout, so a missing one shows as empty.
-                    string l = message.IsSetField(Tags.Text) ? message.GetString(Tags.Text) : "";
-                    System.Windows.MessageBox.Show(l+", username=" + username, "Logon");
+                    string text = message.IsSetField(Tags.Text) ? message.GetString(Tags.Text) : "";
+                    System.Windows.MessageBox.Show(text + ", username=" + username, "Logon");
                     sessionStatus1 = -1;
                     sessionStatus2 = -1;
                     return;
@@ -514,12 +514,12 @@ namespace FixLatencyTest
 
         public void subscribeSymbol(string symbol, char subscribe) //e.g. subscribe ='1' etc.
         {
-            string c1 = "Request_" + symbol;
+            string mdReqID = "Request_" + symbol;
 
             QuickFix.FIX44.MarketDataRequest request = new QuickFix.FIX44.MarketDataRequest();
             // Asks for full snapshots and top of book only, with bid and offer entries.
             request.SetField(new MDUpdateType(0));
-            request.SetField(new MDReqID(c1));
+            request.SetField(new MDReqID(mdReqID));
             request.SetField(new SubscriptionRequestType(subscribe));
             request.SetField(new MarketDepth(0));
             request.SetField(new NoRelatedSym(1));
@@ -541,17 +541,17 @@ namespace FixLatencyTest
 
         public void subscribeAllSymbols(char subscribe) //e.g. subscribe ='1' etc.
         {
-            string c1 = "Request_all";
-            int size1 = MainWindow.AppWindow.mdList.Count;
+            string mdReqID = "Request_all";
+            int symbolCount = MainWindow.AppWindow.mdList.Count;
 
             QuickFix.FIX44.MarketDataRequest request = new QuickFix.FIX44.MarketDataRequest();
             // The count is later overwritten with the real number of symbols.
             request.SetField(new NoRelatedSym(0));
-            request.SetField(new MDReqID(c1));
+            request.SetField(new MDReqID(mdReqID));
             request.SetField(new SubscriptionRequestType(subscribe));
             request.SetField(new MarketDepth(0));
 
-            request.SetField(new NoRelatedSym(size1));
+            request.SetField(new NoRelatedSym(symbolCount));
             QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup group = new QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup();
             foreach (string k in MainWindow.AppWindow.mdList.Keys)
             {

@@ -37,7 +37,7 @@ namespace FixLatencyTest
         /// All values are stored as display strings, and the constructor runs each setter, so
         /// NotifyPropertyChanged fires for the bound fields during construction.
         /// </summary>
-        public MdRec(string symbol, string bid, string ask, string spread, string time, string high, string low, string rollS, string rollB, string pipCost, string mMR, string maxqQty)
+        public MdRec(string symbol, string bid, string ask, string spread, string time, string high, string low, string rollS, string rollB, string pipCost, string mmr, string maxQty)
         {
             this.Symbol = symbol;
             this.Bid = bid;
@@ -49,8 +49,8 @@ namespace FixLatencyTest
             this.RollS = rollS;
             this.RollB = rollB;
             this.PipCost = pipCost;
-            this.MMR = mMR;
-            this.MaxQty = maxqQty;
+            this.MMR = mmr;
+            this.MaxQty = maxQty;
         }
 
         public string Symbol
@@ -226,7 +226,7 @@ namespace FixLatencyTest
 
         private void bt_openFileCfg_Click(object sender, RoutedEventArgs e)
         {
-            string patch;
+            string path;
 
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
             openFileDialog.Multiselect = false;
@@ -236,8 +236,8 @@ namespace FixLatencyTest
 
             if (openFileDialog.ShowDialog() == true)
             {
-                patch = openFileDialog.FileName.ToString();
-                this.tx_settingsFile.Text = patch;
+                path = openFileDialog.FileName.ToString();
+                this.tx_settingsFile.Text = path;
             }
         }
 
@@ -262,20 +262,20 @@ namespace FixLatencyTest
             }
         }
 
-        public void setStatusLine(string msg, int statusFilead)
+        public void setStatusLine(string msg, int statusField)
         {
             this.Dispatcher.Invoke((Action)(() =>
             {
                 var mw = Application.Current.MainWindow as MainWindow;
-                if (statusFilead == 1)
+                if (statusField == 1)
                 {
                     mw.lb_statusTrading.Text = msg;
                 }
-                if (statusFilead == 2)
+                if (statusField == 2)
                 {
                     mw.lb_statusMD.Text = msg;
                 }
-                if (statusFilead == 3)
+                if (statusField == 3)
                 {
                     mw.lb_statusLine.Text = msg;
                 }
