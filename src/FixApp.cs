@@ -555,7 +555,7 @@ namespace FixLatencyTest
             QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup group = new QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup();
             foreach (string k in MainWindow.AppWindow.mdList.Keys)
             {
-                group.SetField(new Symbol(k.ToString()));
+                group.SetField(new Symbol(k));
                 request.AddGroup(group);
             }
        

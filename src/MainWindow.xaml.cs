@@ -236,7 +236,7 @@ namespace FixLatencyTest
 
             if (openFileDialog.ShowDialog() == true)
             {
-                path = openFileDialog.FileName.ToString();
+                path = openFileDialog.FileName;
                 this.tx_settingsFile.Text = path;
             }
         }
@@ -264,7 +264,7 @@ namespace FixLatencyTest
 
         public void setStatusLine(string msg, int statusField)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 var mw = Application.Current.MainWindow as MainWindow;
                 if (statusField == 1)
@@ -279,7 +279,7 @@ namespace FixLatencyTest
                 {
                     mw.lb_statusLine.Text = msg;
                 }
-            }));
+            });
         }
 
         private void bt_login_Click(object sender, RoutedEventArgs e)
@@ -324,22 +324,22 @@ namespace FixLatencyTest
         {
             if (app.displayLog == true)
             {
-                this.Dispatcher.Invoke((Action)(() => {
+                this.Dispatcher.Invoke(() => {
                     var mw = Application.Current.MainWindow as MainWindow;
                     mw.LogMDTextBox.AppendText((includeDate == true ? System.DateTime.Now.ToString() + ", " : "") + msg.Replace((char)0x01, ' ') + Environment.NewLine);
-                }));
+                });
             }
         }
 
         public void setSymbolsOrder()
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 var mw = Application.Current.MainWindow as MainWindow;
                 // Adds to the existing sort descriptions rather than replacing them, so repeated
                 // calls stack duplicate Symbol entries.
                 mw.dgMD.Items.SortDescriptions.Add(new SortDescription("Symbol", ListSortDirection.Ascending));
                 mw.dgMD.Items.Refresh();
-            }));
+            });
         }
 
         public static string getCellValueString(DataGrid dataGrid1, int row, int col)
@@ -423,7 +423,6 @@ namespace FixLatencyTest
 
         private void DataGrid_TargetUpdated(object sender, DataTransferEventArgs e)
         {
-            DataGrid grid = (DataGrid)sender;
         }
 
         private void setAllSymbolsActive(bool active)
@@ -432,7 +431,7 @@ namespace FixLatencyTest
             {
                 // Only the Active flag is changed here. The subscription requests are sent
                 // separately by the caller after this loop, in that order.
-                AppWindow.mdList[symbol.ToString()].Active = active;
+                AppWindow.mdList[symbol].Active = active;
             }
             // Needed because Active raises no PropertyChanged, so without a refresh the checkboxes
             // would keep their old state.
@@ -441,14 +440,14 @@ namespace FixLatencyTest
 
         public void setPricesDG(string symbol, string bid, string ask, string spread)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 var mw = Application.Current.MainWindow as MainWindow;
 
                 mw.mdList[symbol].Bid = bid;
                 mw.mdList[symbol].Ask = ask;
                 mw.mdList[symbol].Spread = spread;
-            }));
+            });
         }
 
         private void dgMD_Sorting(object sender, DataGridSortingEventArgs e)
