@@ -87,7 +87,7 @@ namespace FixLatencyTest
             int session=sessionID.ToString().Contains(mdSession) ? 2 : 1;
 
             //logout message
-            if (msgType == "5")
+            if (msgType == MsgType.LOGOUT)
             {
                 // A logout that arrives while logging on is shown to the user and marks both
                 // sessions failed; one arriving later is only queued in logoutMsg.
@@ -106,14 +106,14 @@ namespace FixLatencyTest
             }
 
             // skip when HeartBeat
-            if (msgType == "0" || msgType == "h")
+            if (msgType == MsgType.HEARTBEAT || msgType == MsgType.TRADING_SESSION_STATUS)
                 return;
 
             MainWindow.AppWindow.addMsgToLog(message.ToString());
 
             MainWindow.AppWindow.setStatusLine(sender, session);
 
-            if (msgType == "A")
+            if (msgType == MsgType.LOGON)
                 this.loginStart = 1;
 
         }
@@ -132,7 +132,7 @@ namespace FixLatencyTest
             }
 
             //skip when HeartBeat
-            if (msgType == "0" || msgType == "h" || msgType == "W")
+            if (msgType == MsgType.HEARTBEAT || msgType == MsgType.TRADING_SESSION_STATUS || msgType == MsgType.MARKET_DATA_SNAPSHOT_FULL_REFRESH)
                 return;
 
             MainWindow.AppWindow.addMsgToLog(message.ToString());
@@ -141,7 +141,7 @@ namespace FixLatencyTest
 
         public void ToApp(Message message, SessionID sessionID)
         {
-            if (message.Header.GetString(Tags.MsgType) != "V")
+            if (message.Header.GetString(Tags.MsgType) != MsgType.MARKET_DATA_REQUEST)
             {
                 MainWindow.AppWindow.addMsgToLog(message.ToString());
             }
@@ -152,7 +152,7 @@ namespace FixLatencyTest
             string msgType = message.Header.GetString(Tags.MsgType);
 
             //// add username and password to Logon message
-            if (msgType == "A")
+            if (msgType == MsgType.LOGON)
             {
                 // Credentials come from the session settings on every Logon, so the settings must
                 // hold username and password for each session.
@@ -163,18 +163,18 @@ namespace FixLatencyTest
             }
 
             ////only logout request, put to fixmsgs
-            if (msgType == "5")
+            if (msgType == MsgType.LOGOUT)
             {
                 logoutMsg.Enqueue(message.ToString());
                 return;
             }
 
             // skip when HeartBeat
-            if (msgType == "0")
+            if (msgType == MsgType.HEARTBEAT)
                 return;
 
             // Masks tag 554, the password, before the Logon message is logged.
-            if (msgType == "A")
+            if (msgType == MsgType.LOGON)
                 MainWindow.AppWindow.addMsgToLog(message.ToString().Replace("\u0001554=" + password + "\u0001", "\u0001554=****\u0001"));
             else
                 MainWindow.AppWindow.addMsgToLog(message.ToString());
@@ -271,7 +271,7 @@ namespace FixLatencyTest
             FixApp.qfApp = this;
             this.storeFactory = new FileStoreFactory(this.settings);
             // Messages are built with the FIX 4.4 factory.
-            this.messageFactory = new DefaultMessageFactory("9");
+            this.messageFactory = new DefaultMessageFactory(QuickFix.FixValues.ApplVerID.FIX50SP2);
 
             // With FIX logs off, a null log factory is passed to the initiator.
             if (MainWindow.AppWindow.saveFixLogs)
@@ -305,7 +305,7 @@ namespace FixLatencyTest
             this.settings = new SessionSettings(cfgFile);
             FixApp.qfApp = this;
             this.storeFactory = new FileStoreFactory(this.settings);
-            this.messageFactory = new DefaultMessageFactory("9");
+            this.messageFactory = new DefaultMessageFactory(QuickFix.FixValues.ApplVerID.FIX50SP2);
             this.logFactory = new FileLogFactory(this.settings);
 
             this.initiator = new QuickFix.Transport.SocketInitiator(
@@ -341,7 +341,7 @@ namespace FixLatencyTest
             // FXCM only supports TradingSessionID=FXCM
             request.Set(new TradingSessionID("FXCM"));
             // Type '0' asks for a one-time snapshot of the trading session status.
-            request.Set(new SubscriptionRequestType('0'));
+            request.Set(new SubscriptionRequestType(SubscriptionRequestType.SNAPSHOT));
             // Sent on the market data session, so that session must exist when OnLogon runs.
             Session.SendToTarget(request, this.sessionID_md);
         }
@@ -517,8 +517,8 @@ namespace FixLatencyTest
             string mdReqID = "Request_" + symbol;
 
             QuickFix.FIX44.MarketDataRequest request = new QuickFix.FIX44.MarketDataRequest();
-            // Asks for full snapshots and top of book only, with bid and offer entries.
-            request.SetField(new MDUpdateType(0));
+            // Asks for full snapshots of the whole book (depth 0), with bid and offer entries.
+            request.SetField(new MDUpdateType(MDUpdateType.FULL_REFRESH));
             request.SetField(new MDReqID(mdReqID));
             request.SetField(new SubscriptionRequestType(subscribe));
             request.SetField(new MarketDepth(0));
@@ -527,11 +527,11 @@ namespace FixLatencyTest
             group.SetField(new Symbol(symbol));
             request.AddGroup(group);
             QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup group2 = new QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup();
-            group2.SetField(new MDEntryType('0')); //Bid = 0, offer = 1
+            group2.SetField(new MDEntryType(MDEntryType.BID)); //Bid = 0, offer = 1
             request.AddGroup(group2);
             // The same group object is reused after being added, relying on AddGroup storing its
             // own copy.
-            group2.SetField(new MDEntryType('1')); //Bid = 0, offer = 1
+            group2.SetField(new MDEntryType(MDEntryType.OFFER)); //Bid = 0, offer = 1
             request.AddGroup(group2);
 
             Session.SendToTarget(request, sessionID_md);
@@ -560,9 +560,9 @@ namespace FixLatencyTest
             }
        
             QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup group2 = new QuickFix.FIX44.MarketDataRequest.NoMDEntryTypesGroup();
-            group2.SetField(new MDEntryType('0')); //Bid = 0, offer = 1
+            group2.SetField(new MDEntryType(MDEntryType.BID)); //Bid = 0, offer = 1
             request.AddGroup(group2);
-            group2.SetField(new MDEntryType('1')); //Bid = 0, offer = 1
+            group2.SetField(new MDEntryType(MDEntryType.OFFER)); //Bid = 0, offer = 1
             request.AddGroup(group2);
 
             Session.SendToTarget(request, sessionID_md);
