@@ -51,11 +51,10 @@ namespace FixServer
             var snapshot = new QuickFix.FIX44.MarketDataSnapshotFullRefresh();
             snapshot.Set(new Symbol(this.Symbol));
             snapshot.SetField(new StringField(9080, "1"));
-            // Entry types: 0 bid, 1 offer, 7 high, 8 low.
-            this.AddEntry(snapshot, '0', this.Bid);
-            this.AddEntry(snapshot, '1', this.Ask);
-            this.AddEntry(snapshot, '7', this.High);
-            this.AddEntry(snapshot, '8', this.Low);
+            this.AddEntry(snapshot, MDEntryType.BID, this.Bid);
+            this.AddEntry(snapshot, MDEntryType.OFFER, this.Ask);
+            this.AddEntry(snapshot, MDEntryType.TRADING_SESSION_HIGH_PRICE, this.High);
+            this.AddEntry(snapshot, MDEntryType.TRADING_SESSION_LOW_PRICE, this.Low);
             return snapshot;
         }
 
@@ -137,7 +136,7 @@ namespace FixServer
 
         public void OnMessage(QuickFix.FIX44.MarketDataRequest request, SessionID sessionID)
         {
-            // '1' subscribes the request's symbols for this session, '2' unsubscribes them.
+            // Subscribes the request's symbols for this session or unsubscribes them.
             char type = request.GetChar(Tags.SubscriptionRequestType);
             var entry = new QuickFix.FIX44.MarketDataRequest.NoRelatedSymGroup();
             lock (this.subscriptions)
@@ -147,9 +146,9 @@ namespace FixServer
                 for (int i = 1; i <= request.GetInt(Tags.NoRelatedSym); i++)
                 {
                     request.GetGroup(i, entry);
-                    if (type == '1')
+                    if (type == SubscriptionRequestType.SNAPSHOT_PLUS_UPDATES)
                         symbols.Add(entry.GetString(Tags.Symbol));
-                    else if (type == '2')
+                    else if (type == SubscriptionRequestType.DISABLE_PREVIOUS_SNAPSHOT_PLUS_UPDATE_REQUEST)
                         symbols.Remove(entry.GetString(Tags.Symbol));
                 }
             }
